@@ -70,7 +70,7 @@ namespace RelicGear
             if (Util.AtUpgraderStation(Player.m_localPlayer)) return true;
             // For example, with minimum station level 1 and vanilla max 4, every higher quality
             // needs level 4.
-            __result = Math.Max(1, __instance.m_minStationLevel + max - 1);
+            __result = Math.Max(1, __instance.m_minStationLevel) + max - 1;
             return false;
         }
     }
