@@ -62,13 +62,8 @@ namespace Jotunn.Utils
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel Level;
-        public VersionStrictness Strictness;
-
         public NetworkCompatibility(CompatibilityLevel level, VersionStrictness strictness)
         {
-            Level = level;
-            Strictness = strictness;
         }
     }
 }
