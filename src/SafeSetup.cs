@@ -15,6 +15,7 @@ namespace RelicGear
         {
             try
             {
+                Patch_UpdateRecipe.TooltipCache.Clear();
                 Upgrades.Setup(db);
             }
             catch (Exception e)
@@ -144,9 +145,8 @@ namespace RelicGear
     [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "UpdateRecipe", new[] { typeof(Player), typeof(float) })]
     internal static class Patch_UpdateRecipe
     {
-        // Keyed by prefab, target quality and world level. Nothing here clears it, including
-        // Setup.
-        private static readonly System.Collections.Generic.Dictionary<string, string> TooltipCache = new System.Collections.Generic.Dictionary<string, string>();
+        // Keyed by prefab, target quality and world level. Cleared on each item database setup.
+        internal static readonly System.Collections.Generic.Dictionary<string, string> TooltipCache = new System.Collections.Generic.Dictionary<string, string>();
 
         private static void Postfix(InventoryGui __instance, Player player)
         {
