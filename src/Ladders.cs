@@ -62,7 +62,7 @@ namespace RelicGear
             public RungDef[] Rungs;
         }
 
-        private sealed class Rung_
+        private sealed class ResolvedRung
         {
             public string CostSet;
             public float Total;
@@ -73,7 +73,7 @@ namespace RelicGear
             public string SetName;
             public int Slot;
             public float Total4;
-            public List<Rung_> Rungs;
+            public List<ResolvedRung> Rungs;
         }
 
         // result of a step lookup, used both for requirements and by crafting
@@ -194,14 +194,14 @@ namespace RelicGear
             // build each ladder and compute every member's star ceiling
             foreach (LadderDef def in LadderDefs)
             {
-                List<Rung_> rungs = new List<Rung_>();
+                List<ResolvedRung> rungs = new List<ResolvedRung>();
                 foreach (RungDef rung in def.Rungs)
                 {
                     // Both totals are required. PieceCost later indexes SetPieces by the cost set,
                     // so a rung whose cost set is missing would have no materials.
                     if (TryRungTotal(rung, totals, out float rungTotal) && totals.ContainsKey(rung.CostSet))
                     {
-                        rungs.Add(new Rung_ { CostSet = rung.CostSet, Total = rungTotal });
+                        rungs.Add(new ResolvedRung { CostSet = rung.CostSet, Total = rungTotal });
                     }
                 }
                 // Sorted ascending so NextRung returns the lowest rung that is high enough.
@@ -219,7 +219,7 @@ namespace RelicGear
                     // giving ceiling 8.
                     while (true)
                     {
-                        Rung_ rung = NextRung(rungs, armor);
+                        ResolvedRung rung = NextRung(rungs, armor);
                         if (rung == null) break;
                         int k = StepSize(rung.Total, armor);
                         armor += k * SetArmorPerLevel;
@@ -266,9 +266,9 @@ namespace RelicGear
             return go != null ? go.GetComponent<ItemDrop>() : null;
         }
 
-        private static Rung_ NextRung(List<Rung_> rungs, float armor)
+        private static ResolvedRung NextRung(List<ResolvedRung> rungs, float armor)
         {
-            foreach (Rung_ rung in rungs)
+            foreach (ResolvedRung rung in rungs)
             {
                 // Rungs less than MinGain above are skipped. At armor 58, a rung at 60 is passed
                 // over for the next one.
@@ -296,14 +296,14 @@ namespace RelicGear
             // Assumes every level above 4 added SetArmorPerLevel. With a 4-star total of 42,
             // quality 6 counts as 54.
             float armor = piece.Total4 + (quality - 4) * SetArmorPerLevel;
-            Rung_ rung = NextRung(piece.Rungs, armor);
+            ResolvedRung rung = NextRung(piece.Rungs, armor);
             if (rung == null) return false;
 
             // Fraction compares this step with the whole rung, measured from the highest rung
             // total below it. With prev 42, a rung at 60 and armor 54, the whole rung is 3 steps,
             // so k 1 gives 1/3. Min caps rounding overshoot at 1.
             float prev = piece.Total4;   // top of the rung below (or the 4-star armor)
-            foreach (Rung_ r in piece.Rungs)
+            foreach (ResolvedRung r in piece.Rungs)
             {
                 if (r.Total < rung.Total && r.Total > prev) prev = r.Total;
             }

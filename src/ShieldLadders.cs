@@ -109,7 +109,7 @@ internal static class ShieldLadders
     /// <summary>
     /// Rung resolved against the ObjectDB. E3 is block power at quality 3, or the synthetic target.
     /// </summary>
-    private sealed class Rung_
+    private sealed class ResolvedRung
     {
         public string Name;        // null = synthetic rung
         public int Biome;
@@ -130,7 +130,7 @@ internal static class ShieldLadders
         public float G;
         public float Offset;
         public int MinBiome;       // rungs below this biome are skipped
-        public List<Rung_> Rungs;  // this member's class chain, in biome order
+        public List<ResolvedRung> Rungs;  // this member's class chain, in biome order
     }
 
     /// <summary>
@@ -252,12 +252,12 @@ internal static class ShieldLadders
 
     // Rungs of a class in chain order; missing prefabs are skipped. KFull is the level count from the
     // previous rung, measured with the last real rung's per-level gain.
-    private static List<Rung_> BuildRungs(ObjectDB db, ClassDef cls)
+    private static List<ResolvedRung> BuildRungs(ObjectDB db, ClassDef cls)
     {
-        var rungs = new List<Rung_>();
+        var rungs = new List<ResolvedRung>();
         foreach (var rung in cls.Rungs)
         {
-            var chain = new Rung_ { Biome = rung.Biome, CostPrefab = rung.CostPrefab };
+            var chain = new ResolvedRung { Biome = rung.Biome, CostPrefab = rung.CostPrefab };
             if (rung.Prefab != null)
             {
                 var itemDrop = ItemDropOf(db, rung.Prefab);
@@ -301,7 +301,7 @@ internal static class ShieldLadders
     }
 
     // First class rung at or above the member's minimum biome that is at least MinGain above the current power.
-    private static Rung_ NextRung(MemberInfo info, float current)
+    private static ResolvedRung NextRung(MemberInfo info, float current)
     {
         // Find takes the first match in list order, which relies on the chain being in biome
         // order. Null means the ladder has ended.

@@ -50,7 +50,7 @@ namespace RelicGear
             public ExtraMember[] Extras;
         }
 
-        private sealed class Rung_
+        private sealed class ResolvedRung
         {
             public string Name;         // real prefab, or null when synthetic
             public int Biome;
@@ -70,7 +70,7 @@ namespace RelicGear
             public float Offset;
             public int MinBiome;
             public float Level4Multiplier;
-            public List<Rung_> Rungs;
+            public List<ResolvedRung> Rungs;
         }
 
         public sealed class Step
@@ -344,12 +344,12 @@ namespace RelicGear
             }
         }
 
-        private static List<Rung_> BuildRungs(ObjectDB db, ClassDef cls)
+        private static List<ResolvedRung> BuildRungs(ObjectDB db, ClassDef cls)
         {
-            var rungs = new List<Rung_>();
+            var rungs = new List<ResolvedRung>();
             foreach (RungDef def in cls.Rungs)
             {
-                var rung = new Rung_ { Biome = def.Biome, CostPrefab = def.CostPrefab, Level4Cost = def.Level4Cost };
+                var rung = new ResolvedRung { Biome = def.Biome, CostPrefab = def.CostPrefab, Level4Cost = def.Level4Cost };
                 if (def.Prefab != null)
                 {
                     ItemDrop itemDrop = ItemDropOf(db, def.Prefab);
@@ -370,7 +370,7 @@ namespace RelicGear
             }
 
             float g = 0f;
-            foreach (Rung_ rung in rungs)
+            foreach (ResolvedRung rung in rungs)
             {
                 if (rung.Name != null)
                 {
@@ -393,16 +393,16 @@ namespace RelicGear
             return rungs;
         }
 
-        private static float Target(MemberInfo info, Rung_ rung)
+        private static float Target(MemberInfo info, ResolvedRung rung)
         {
             // For example, a rung E4 of 100 with offset -10 on a pure item gives a target of 96.
             return rung.E4 + info.Offset + (info.Pure ? PureBonus : 0f);
         }
 
         // A gain below MinGain is no step.
-        private static Rung_ NextRung(MemberInfo info, float current)
+        private static ResolvedRung NextRung(MemberInfo info, float current)
         {
-            foreach (Rung_ rung in info.Rungs)
+            foreach (ResolvedRung rung in info.Rungs)
             {
                 // Rungs are searched in table order, so the first rung at or past the member's
                 // start biome with a large enough gain wins. Rungs below MinBiome never count.
@@ -422,7 +422,7 @@ namespace RelicGear
             // walk ends when no rung leads far enough ahead, and the 200 cap only bounds it.
             for (int i = 0; i < 200; i++)
             {
-                Rung_ rung = NextRung(info, current);
+                ResolvedRung rung = NextRung(info, current);
                 if (rung == null)
                 {
                     break;
@@ -449,7 +449,7 @@ namespace RelicGear
             // Levels above +4 are assumed to add exactly G each. For example, with E4 68 and G 6,
             // quality 6 gives 80.
             float current = info.E4 + (quality - 4) * info.G;
-            Rung_ rung = NextRung(info, current);
+            ResolvedRung rung = NextRung(info, current);
             if (rung == null)
             {
                 return false;
