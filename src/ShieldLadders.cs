@@ -204,16 +204,16 @@ internal static class ShieldLadders
             // A single rung offers no step; such a class is skipped, extras included.
             if (rungs.Count < 2) continue;
             // Members: every real rung but the last, plus the class extras.
-            var extraList = new List<ExtraMember>();
+            var members = new List<ExtraMember>();
             // The last rung has nothing above it and synthetic rungs have no prefab, so neither
             // becomes a member.
             for (var i = 0; i < rungs.Count - 1; i++)
             {
                 if (rungs[i].Name == null) continue;
-                extraList.Add(new ExtraMember { Prefab = rungs[i].Name, Biome = rungs[i].Biome, Offset = 0f });
+                members.Add(new ExtraMember { Prefab = rungs[i].Name, Biome = rungs[i].Biome, Offset = 0f });
             }
-            foreach (var extra in cls.Extras) extraList.Add(extra);
-            foreach (var extra in extraList)
+            foreach (var extra in cls.Extras) members.Add(extra);
+            foreach (var extra in members)
             {
                 var itemDrop = ItemDropOf(db, extra.Prefab);
                 if (itemDrop == null)
@@ -232,8 +232,8 @@ internal static class ShieldLadders
                 Register(db, extra.Prefab, info, endQuality);
                 // Variants share the same MemberInfo and end quality; they are skipped along with
                 // the base prefab when it is missing.
-                if (Variants.TryGetValue(extra.Prefab, out var members))
-                    foreach (var member in members) Register(db, member, info, endQuality);
+                if (Variants.TryGetValue(extra.Prefab, out var variants))
+                    foreach (var variant in variants) Register(db, variant, info, endQuality);
                 Jotunn.Logger.LogInfo($"Shield ladder '{extra.Prefab}' ({cls.Name}): +{VanillaMax} E {info.E3:0.#}, reachable quality +{endQuality}");
             }
         }
@@ -255,30 +255,30 @@ internal static class ShieldLadders
     private static List<ResolvedRung> BuildRungs(ObjectDB db, ClassDef cls)
     {
         var rungs = new List<ResolvedRung>();
-        foreach (var rung in cls.Rungs)
+        foreach (var def in cls.Rungs)
         {
-            var chain = new ResolvedRung { Biome = rung.Biome, CostPrefab = rung.CostPrefab };
-            if (rung.Prefab != null)
+            var rung = new ResolvedRung { Biome = def.Biome, CostPrefab = def.CostPrefab };
+            if (def.Prefab != null)
             {
-                var itemDrop = ItemDropOf(db, rung.Prefab);
+                var itemDrop = ItemDropOf(db, def.Prefab);
                 if (itemDrop == null)
                 {
-                    Jotunn.Logger.LogWarning($"Shield rung '{rung.Prefab}' ({cls.Name}) skipped, prefab not found");
+                    Jotunn.Logger.LogWarning($"Shield rung '{def.Prefab}' ({cls.Name}) skipped, prefab not found");
                     // A dropped rung makes the next rung's KFull count from the last surviving
                     // one.
                     continue;
                 }
                 var shared = itemDrop.m_itemData.m_shared;
-                chain.Name = rung.Prefab;
+                rung.Name = def.Prefab;
                 // Example: base 20 and 5 per level give 30 at quality 3.
-                chain.E3 = E(shared, 3);
-                chain.G = shared.m_blockPowerPerLevel;
+                rung.E3 = E(shared, 3);
+                rung.G = shared.m_blockPowerPerLevel;
             }
             else
             {
-                chain.E3 = rung.TargetE3;
+                rung.E3 = def.TargetE3;
             }
-            rungs.Add(chain);
+            rungs.Add(rung);
         }
         // Leading synthetic rungs borrow the first real rung's gain; with no real rung g stays 0
         // and every KFull is 1.
@@ -313,17 +313,17 @@ internal static class ShieldLadders
     {
         // Starts where vanilla stops, from the power at quality 3.
         int quality = VanillaMax;
-        var stamina = info.E3;
+        var power = info.E3;
         // Each pass adds at least one level of positive G, so the walk ends; 200 caps it
         // regardless.
         for (var guard = 0; guard < 200; guard++)
         {
-            var nextRung = NextRung(info, stamina);
+            var nextRung = NextRung(info, power);
             if (nextRung == null) break;
             // Landing can miss the target by up to half a level; the next pass needs MinGain more
             // before moving on.
-            var k = StepSize(nextRung.E3 + info.Offset - stamina, info.G);
-            stamina += k * info.G;
+            var k = StepSize(nextRung.E3 + info.Offset - power, info.G);
+            power += k * info.G;
             quality += k;
         }
         return quality;
@@ -338,10 +338,10 @@ internal static class ShieldLadders
         if (quality < VanillaMax || !Members.TryGetValue(prefab, out var info)) return false;
         // Every level past VanillaMax adds G, the same arithmetic as EndQuality, so from the
         // walk's qualities it finds the same steps.
-        var stamina = info.E3 + (quality - VanillaMax) * info.G;
-        var nextRung = NextRung(info, stamina);
+        var power = info.E3 + (quality - VanillaMax) * info.G;
+        var nextRung = NextRung(info, power);
         if (nextRung == null) return false;
-        var k = StepSize(nextRung.E3 + info.Offset - stamina, info.G);
+        var k = StepSize(nextRung.E3 + info.Offset - power, info.G);
         // Example: K 2 against KFull 4 gives Fraction 0.5; a K above KFull is capped at 1.
         step = new Step
         {
