@@ -192,7 +192,7 @@ namespace RelicGear
             return Counted(shared.m_damages) + levels * Counted(shared.m_damagesPerLevel);
         }
 
-        private static float Perlevel(ItemDrop.ItemData.SharedData shared)
+        private static float PerLevel(ItemDrop.ItemData.SharedData shared)
         {
             return Counted(shared.m_damagesPerLevel);
         }
@@ -213,9 +213,9 @@ namespace RelicGear
         // Exactly one counted damage type at +4, with no poison, spirit or status effect.
         private static bool IsPure(ItemDrop.ItemData.SharedData shared)
         {
-            HitData.DamageTypes maxDmg = shared.m_damages;
+            HitData.DamageTypes baseDamage = shared.m_damages;
             HitData.DamageTypes perLevel = shared.m_damagesPerLevel;
-            HitData.DamageTypes plus = maxDmg;
+            HitData.DamageTypes plus = baseDamage;
             // Quality 4 is three levels above base, hence the factor of 3.
             plus.m_damage += 3f * perLevel.m_damage;
             plus.m_blunt += 3f * perLevel.m_blunt;
@@ -224,8 +224,8 @@ namespace RelicGear
             plus.m_frost += 3f * perLevel.m_frost;
             plus.m_lightning += 3f * perLevel.m_lightning;
             plus.m_fire += 3f * perLevel.m_fire;
-            float poison = maxDmg.m_poison + 3f * perLevel.m_poison;
-            float spirit = maxDmg.m_spirit + 3f * perLevel.m_spirit;
+            float poison = baseDamage.m_poison + 3f * perLevel.m_poison;
+            float spirit = baseDamage.m_spirit + 3f * perLevel.m_spirit;
             return CountedTypes(plus) == 1 && poison <= 0f && spirit <= 0f && shared.m_attackStatusEffect == null;
         }
 
@@ -298,7 +298,7 @@ namespace RelicGear
                     {
                         Prefab = extra.Prefab,
                         E4 = E(shared, 4),
-                        G = Perlevel(shared),
+                        G = PerLevel(shared),
                         Pure = IsPure(shared),
                         Offset = extra.Offset,
                         MinBiome = extra.StartsAtOwnBiome ? extra.Biome : extra.Biome + 1,
@@ -360,7 +360,7 @@ namespace RelicGear
                     }
                     rung.Name = def.Prefab;
                     rung.E4 = E(itemDrop.m_itemData.m_shared, 4);
-                    rung.G = Perlevel(itemDrop.m_itemData.m_shared);
+                    rung.G = PerLevel(itemDrop.m_itemData.m_shared);
                 }
                 else
                 {
