@@ -94,22 +94,22 @@ namespace RelicGear
         /// </summary>
         private static readonly ClassDef[] Classes = new[]
         {
-            Class("Sword1H", new[] { Real(1, "SwordBronze"), Real(2, "SwordIron"), Real(3, "SwordSilver"), Real(4, "SwordBlackmetal"), Real(5, "SwordMistwalker"), Real(6, "SwordNiedhogg"), Real(7, "SwordGold") },
-                Extra("SwordDyrnwyn", 6, 0f)),
-            Class("Sword2H", new[] { Real(5, "THSwordKrom"), Real(6, "THSwordSlayer"), Real(7, "THSwordGold") }),
-            Class("Axe1H", new[] { Real(0, "AxeFlint"), Real(1, "AxeBronze"), Real(2, "AxeIron"), Synth(3, 95f, "SwordSilver"), Real(4, "AxeBlackMetal"), SynthLevel4(5, 136f, "AxeJotunBane"), Real(6, "AxeBerzerkr"), Real(7, "AxeGold") },
-                Extra("AxeEarly", 1, -10f),
-                new ExtraMember() { Prefab = "AxeJotunBane", Biome = 5, Offset = 0f, StartsAtOwnBiome = true, Level4Multiplier = 1.5f }),
-            Class("Axe2H", new[] { Real(2, "Battleaxe"), Real(3, "BattleaxeCrystal"), Real(4, "BattleaxeBlackmetal"), Real(5, "BattleaxeSkullSplittur"), Synth(6, 175f, "THSwordSlayer"), Real(7, "BattleaxeGold") }),
-            Class("Mace", new[] { Real(1, "MaceBronze"), Real(2, "MaceIron"), Real(3, "MaceSilver"), Real(4, "MaceNeedle"), Synth(5, 133f, "SwordMistwalker"), Real(6, "MaceEldner"), Real(7, "MaceGold") }),
-            Class("Sledge", new[] { Real(0, "SledgeStagbreaker"), Synth(1, 58f, "AtgeirBronze"), Real(2, "SledgeIron"), Synth(3, 103f, "BattleaxeCrystal"), Synth(4, 133f, "BattleaxeBlackmetal"), Real(5, "SledgeDemolisher"), Synth(6, 179f, "THSwordSlayer"), Real(7, "SledgeGold") }),
-            Class("Spear", new[] { Real(0, "SpearFlint"), Real(1, "SpearBronze"), Real(2, "SpearElderbark"), Real(3, "SpearWolfFang"), Synth(4, 113f, "SwordBlackmetal"), Real(5, "SpearCarapace"), Real(6, "SpearSplitner"), Real(7, "SpearGold") }),
-            Class("Atgeir", new[] { Real(1, "AtgeirBronze"), Real(2, "AtgeirIron"), Synth(3, 103f, "BattleaxeCrystal"), Real(4, "AtgeirBlackmetal"), Real(5, "AtgeirHimminAfl"), Synth(6, 170f, "THSwordSlayer"), Real(7, "AtgeirGold") }),
-            Class("Knife", new[] { Real(0, "KnifeFlint"), Real(1, "KnifeCopper"), Real(2, "KnifeChitin"), Real(3, "KnifeSilver"), Real(4, "KnifeBlackMetal"), Real(5, "KnifeSkollAndHati"), Synth(6, 106f, "SwordNiedhogg"), Real(7, "KnifeGold") },
-                Extra("KnifeVoid", 1, 0f)),
-            Class("Bow", new[] { Real(0, "Bow"), Real(1, "BowFineWood"), Real(2, "BowHuntsman"), Real(3, "BowDraugrFang"), Synth(4, 70f, "SwordBlackmetal"), Real(5, "BowSpineSnap"), Real(6, "BowAshlands"), Real(7, "BowGold") }),
-            Class("Crossbow", new[] { Real(5, "CrossbowArbalest"), Real(6, "CrossbowRipper"), Real(7, "CrossbowGold") }),
-            Class("Fist", new[] { Real(1, "FistBjornClaw"), Synth(2, 55f, "SwordIron"), Real(3, "FistFenrirClaw"), Real(4, "FistBjornUndeadClaw"), Synth(5, 99f, "SwordMistwalker"), Synth(6, 114f, "SwordNiedhogg"), Real(7, "FistGold") })
+            Class("Sword1H", new[] { Real(BlackForest, "SwordBronze"), Real(Swamp, "SwordIron"), Real(Mountain, "SwordSilver"), Real(Plains, "SwordBlackmetal"), Real(Mistlands, "SwordMistwalker"), Real(Ashlands, "SwordNiedhogg"), Real(DeepNorth, "SwordGold") },
+                Extra("SwordDyrnwyn", Ashlands, 0f)),
+            Class("Sword2H", new[] { Real(Mistlands, "THSwordKrom"), Real(Ashlands, "THSwordSlayer"), Real(DeepNorth, "THSwordGold") }),
+            Class("Axe1H", new[] { Real(Meadows, "AxeFlint"), Real(BlackForest, "AxeBronze"), Real(Swamp, "AxeIron"), Synth(Mountain, 95f, "SwordSilver"), Real(Plains, "AxeBlackMetal"), SynthLevel4(Mistlands, 136f, "AxeJotunBane"), Real(Ashlands, "AxeBerzerkr"), Real(DeepNorth, "AxeGold") },
+                Extra("AxeEarly", BlackForest, -10f),
+                new ExtraMember() { Prefab = "AxeJotunBane", Biome = Mistlands, Offset = 0f, StartsAtOwnBiome = true, Level4Multiplier = 1.5f }),
+            Class("Axe2H", new[] { Real(Swamp, "Battleaxe"), Real(Mountain, "BattleaxeCrystal"), Real(Plains, "BattleaxeBlackmetal"), Real(Mistlands, "BattleaxeSkullSplittur"), Synth(Ashlands, 175f, "THSwordSlayer"), Real(DeepNorth, "BattleaxeGold") }),
+            Class("Mace", new[] { Real(BlackForest, "MaceBronze"), Real(Swamp, "MaceIron"), Real(Mountain, "MaceSilver"), Real(Plains, "MaceNeedle"), Synth(Mistlands, 133f, "SwordMistwalker"), Real(Ashlands, "MaceEldner"), Real(DeepNorth, "MaceGold") }),
+            Class("Sledge", new[] { Real(Meadows, "SledgeStagbreaker"), Synth(BlackForest, 58f, "AtgeirBronze"), Real(Swamp, "SledgeIron"), Synth(Mountain, 103f, "BattleaxeCrystal"), Synth(Plains, 133f, "BattleaxeBlackmetal"), Real(Mistlands, "SledgeDemolisher"), Synth(Ashlands, 179f, "THSwordSlayer"), Real(DeepNorth, "SledgeGold") }),
+            Class("Spear", new[] { Real(Meadows, "SpearFlint"), Real(BlackForest, "SpearBronze"), Real(Swamp, "SpearElderbark"), Real(Mountain, "SpearWolfFang"), Synth(Plains, 113f, "SwordBlackmetal"), Real(Mistlands, "SpearCarapace"), Real(Ashlands, "SpearSplitner"), Real(DeepNorth, "SpearGold") }),
+            Class("Atgeir", new[] { Real(BlackForest, "AtgeirBronze"), Real(Swamp, "AtgeirIron"), Synth(Mountain, 103f, "BattleaxeCrystal"), Real(Plains, "AtgeirBlackmetal"), Real(Mistlands, "AtgeirHimminAfl"), Synth(Ashlands, 170f, "THSwordSlayer"), Real(DeepNorth, "AtgeirGold") }),
+            Class("Knife", new[] { Real(Meadows, "KnifeFlint"), Real(BlackForest, "KnifeCopper"), Real(Swamp, "KnifeChitin"), Real(Mountain, "KnifeSilver"), Real(Plains, "KnifeBlackMetal"), Real(Mistlands, "KnifeSkollAndHati"), Synth(Ashlands, 106f, "SwordNiedhogg"), Real(DeepNorth, "KnifeGold") },
+                Extra("KnifeVoid", BlackForest, 0f)),
+            Class("Bow", new[] { Real(Meadows, "Bow"), Real(BlackForest, "BowFineWood"), Real(Swamp, "BowHuntsman"), Real(Mountain, "BowDraugrFang"), Synth(Plains, 70f, "SwordBlackmetal"), Real(Mistlands, "BowSpineSnap"), Real(Ashlands, "BowAshlands"), Real(DeepNorth, "BowGold") }),
+            Class("Crossbow", new[] { Real(Mistlands, "CrossbowArbalest"), Real(Ashlands, "CrossbowRipper"), Real(DeepNorth, "CrossbowGold") }),
+            Class("Fist", new[] { Real(BlackForest, "FistBjornClaw"), Synth(Swamp, 55f, "SwordIron"), Real(Mountain, "FistFenrirClaw"), Real(Plains, "FistBjornUndeadClaw"), Synth(Mistlands, 99f, "SwordMistwalker"), Synth(Ashlands, 114f, "SwordNiedhogg"), Real(DeepNorth, "FistGold") })
         };
 
         // Reskin variants share their base's ladder.
