@@ -1,5 +1,6 @@
 using HarmonyLib;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 
 namespace RelicGear
@@ -26,14 +27,14 @@ namespace RelicGear
     }
 
     // (re)build the ladders whenever the item database is rebuilt
-    [HarmonyLib.HarmonyPatch(typeof(ObjectDB), "Awake")]
+    [HarmonyPatch(typeof(ObjectDB), "Awake")]
     internal static class Patch_ObjectDB_Awake
     {
         private static void Postfix(ObjectDB __instance) => SafeSetup.Run(__instance);
     }
 
     // re-run on server -> client ObjectDB sync
-    [HarmonyLib.HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
+    [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
     internal static class Patch_ObjectDB_CopyOtherDB
     {
         private static void Postfix(ObjectDB __instance) => SafeSetup.Run(__instance);
@@ -41,7 +42,7 @@ namespace RelicGear
 
     // pin generated material amounts, otherwise the game charges per
     // quality level when amounts are read
-    [HarmonyLib.HarmonyPatch(typeof(Piece.Requirement), "GetAmount")]
+    [HarmonyPatch(typeof(Piece.Requirement), "GetAmount")]
     internal static class Patch_GetAmount
     {
         /// <summary>
@@ -58,7 +59,7 @@ namespace RelicGear
 
     // past the vanilla max quality and away from an upgrader station, the
     // required station level stays at the level the vanilla max needs
-    [HarmonyLib.HarmonyPatch(typeof(Recipe), "GetRequiredStationLevel")]
+    [HarmonyPatch(typeof(Recipe), "GetRequiredStationLevel")]
     internal static class Patch_GetRequiredStationLevel
     {
         private static bool Prefix(Recipe __instance, int quality, ref int __result)
@@ -77,7 +78,7 @@ namespace RelicGear
     }
 
     // show the ladder requirements in the crafting panel's requirement list
-    [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "SetupRequirementList", new[] { typeof(int), typeof(Player), typeof(bool), typeof(int) })]
+    [HarmonyPatch(typeof(InventoryGui), "SetupRequirementList", new[] { typeof(int), typeof(Player), typeof(bool), typeof(int) })]
     internal static class Patch_SetupRequirementList
     {
         // the Recipe member of m_selectedRecipe may be a field or a property
@@ -120,7 +121,7 @@ namespace RelicGear
     }
 
     // ladder requirement amounts gate the craft button
-    [HarmonyLib.HarmonyPatch(typeof(Player), "HaveRequirements", new[] { typeof(Recipe), typeof(bool), typeof(int), typeof(int) })]
+    [HarmonyPatch(typeof(Player), "HaveRequirements", new[] { typeof(Recipe), typeof(bool), typeof(int), typeof(int) })]
     internal static class Patch_HaveRequirements
     {
         // Same swap as the requirement list, so the craft check counts the ladder amounts.
@@ -142,11 +143,11 @@ namespace RelicGear
     }
 
     // live tooltip + craft-type preview
-    [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "UpdateRecipe", new[] { typeof(Player), typeof(float) })]
+    [HarmonyPatch(typeof(InventoryGui), "UpdateRecipe", new[] { typeof(Player), typeof(float) })]
     internal static class Patch_UpdateRecipe
     {
         // Keyed by prefab, target quality and world level. Cleared on each item database setup.
-        internal static readonly System.Collections.Generic.Dictionary<string, string> TooltipCache = new System.Collections.Generic.Dictionary<string, string>();
+        internal static readonly Dictionary<string, string> TooltipCache = new Dictionary<string, string>();
 
         private static void Postfix(InventoryGui __instance, Player player)
         {
@@ -187,7 +188,7 @@ namespace RelicGear
     /// Lets the vanilla upgrade run with ladder requirements, then lifts the item by the rest of
     /// the step.
     /// </summary>
-    [HarmonyLib.HarmonyPatch(typeof(InventoryGui), "DoCrafting", new[] { typeof(Player) })]
+    [HarmonyPatch(typeof(InventoryGui), "DoCrafting", new[] { typeof(Player) })]
     internal static class Patch_DoCrafting
     {
         // Slot, name and old quality are captured before the vanilla craft, which raises quality
@@ -226,11 +227,10 @@ namespace RelicGear
             item.m_quality = __state.OldQuality + __state.K;
             item.m_durability = item.GetMaxDurability();
 
-            MethodInfo changed = AccessTools.Method(typeof(Inventory), "Changed");
             // Failures here are only logged, because the quality change has already been applied.
             try
             {
-                Util.InvokeWithDefaults(changed, inventory);
+                Util.InvokeWithDefaults(AccessTools.Method(typeof(Inventory), "Changed"), inventory);
             }
             catch (Exception e)
             {
