@@ -102,7 +102,7 @@ namespace RelicGear
                     Rung("AshlandsMedium"), Rung("DeepNorthMedium")
                 }
             },
-            // Mages (of 2 rungs)
+            // Mages (2 rungs)
             new LadderDef
             {
                 Members = new[] { "EitrWeave", "EitrWeaveAsh" },
